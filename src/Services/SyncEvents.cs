@@ -1,0 +1,22 @@
+namespace CalnoLor.Native.Services
+{
+    public class SyncEventArgs : System.EventArgs
+    {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+        /// <summary>
+        /// When false, the sync covered only a single order.
+        /// </summary>
+        public bool IsFullSync { get; set; } // بیانگر اینکه همگام سازی کامل بوده یا فقط محدود به یک سفارش
+    }
+
+    public class OrderLocationChangedEventArgs : System.EventArgs
+    {
+        public int LocalOrderId { get; set; }
+        /// <summary>
+        /// Null when no position is available.
+        /// </summary>
+        public double? Lat { get; set; }
+        public double? Lng { get; set; }
+    }
+}
