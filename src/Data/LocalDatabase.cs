@@ -347,7 +347,7 @@ namespace CalnoLor.Native.Data
             cmd.ExecuteNonQuery();
         }
 
-        public List<(int Id, string OpType, int? ProductId, string PayloadJson)> GetPendingProductOps()
+        public List<(int Id, string Kind, int? ProductId, string CachePayloadJson)> GetPendingProductOps()
         {
             using var conn = Open();
             using var cmd = conn.CreateCommand();

@@ -616,9 +616,9 @@ public class ApiClient
         return res!.Data;
     }
 
-    public async Task<SupplierInvoiceDetailsResponse?> GetSupplierInvoiceDetailsAsync(int invoiceId)
+    public async Task<Models.SupplierInvoiceDetails?> GetSupplierInvoiceDetailsAsync(int invoiceId)
     {
-        return await GetWithAutoRefresh<SupplierInvoiceDetailsResponse>($"supplier-invoices/{invoiceId}");
+        return await GetWithAutoRefresh<Models.SupplierInvoiceDetails>($"supplier-invoices/{invoiceId}");
     }
 
     public async Task<int> CreateSupplierInvoiceAsync(object payload)

@@ -6,8 +6,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using CalnoLor.Domain;
-using CalnoLor.Data;
 
 namespace CalnoLor.Native.Services
 {

@@ -46,7 +46,7 @@ public static class DiscountBulkService
     {
         // Only active products are searched, so a discount on an inactive product cannot be
         // cancelled this way.
-        var p = App.Db.GetProducts(includeInactive: false).Find(x => x.Id == productId);
+        var p = App.Db.GetProducts(activeOnly: true).Find(x => x.Id == productId);
         if (p == null) return;
         // Cancelling is just another update with type "none" and value 0, so it goes through the
         // same queue.

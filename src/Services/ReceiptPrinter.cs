@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
 using System.IO;
-using CalnoLor.Native.Data.Repositories;
 
 namespace CalnoLor.Native.Services
 {

@@ -1,9 +1,13 @@
 namespace CalnoLor.Native.Services
 {
+    /// <summary>
+    /// Payload of SyncCompleted; Message is filled only on failure, and IsFullSync tells a full
+    /// round from a delta round.
+    /// </summary>
     public class SyncEventArgs : System.EventArgs
     {
         public bool Success { get; set; }
-        public string Message { get; set; }
+        public string Message { get; set; } = "";
         /// <summary>
         /// When false, the sync covered only a single order.
         /// </summary>

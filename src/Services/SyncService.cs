@@ -10,17 +10,6 @@ using CalnoLor.Native.Models;
 namespace CalnoLor.Native.Services
 {
     /// <summary>
-    /// Payload of SyncCompleted; Message is filled only on failure, and IsFullSync tells a full
-    /// round from a delta round.
-    /// </summary>
-    public class SyncEventArgs : EventArgs
-    {
-        public bool Success { get; set; }
-        public string Message { get; set; } = "";
-        public bool IsFullSync { get; set; }
-    }
-
-    /// <summary>
     /// Keeps the local SQLite cache in sync with the server and tracks connectivity.
     /// Periodic delta sync runs every 30 minutes. Offline orders are pushed up
     /// before each sync round whenever the connection is available.

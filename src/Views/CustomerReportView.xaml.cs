@@ -156,7 +156,7 @@ namespace CalnoLor.Native.Views
             {
                 new Courier { Id = 0, Name = "همه پیک‌ها" }
             };
-            items.AddRange(App.Db.GetCouriers(enabledOnly: false));
+            items.AddRange(App.Db.GetCouriers(activeOnly: false));
             CourierFilterCombo.ItemsSource = items;
             CourierFilterCombo.SelectedIndex = 0;
         }

@@ -22,7 +22,7 @@ namespace CalnoLor.Native.Views
 
         private void Reload()
         {
-            _all = App.Db.GetProducts(includeAll: false);
+            _all = App.Db.GetProducts(activeOnly: true);
             // Re-applies the current search text after a reload, so saving an edit does not clear
             // the filter the user typed.
             Grid.ItemsSource = (SearchBox.Text?.Trim() is { Length: > 0 } q)
