@@ -55,7 +55,7 @@ public class SyncTests
         sync.SyncCompleted += (_, e) => { if (!e.IsFullSync) delta.TrySetResult(e); };
         sync.RequestBackgroundSync();
         await Task.WhenAny(delta.Task, Task.Delay(10000));
-        Assert.True(delta.Task.IsCompleted && delta.Task.Result.Success);
+        Assert.True(delta.Task.IsCompleted && (await delta.Task).Success);
         lock (server.Requests)
             Assert.Contains(server.Requests, r => r.PathAndQuery == "/sync/delta?since=" + Uri.EscapeDataString("2026-01-02T03:04:05.0000000"));
     }

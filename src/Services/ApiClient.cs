@@ -303,7 +303,7 @@ public class ApiClient
         return result!.Data;
     }
 
-    public async Task<int> AddCustomerAddressAsync(int customerId, string address, string plaque, decimal fare, double? lat, double? lng)
+    public async Task<int> AddCustomerAddressAsync(int customerId, string address, string plaque, decimal fare, double? lat = null, double? lng = null)
     {
         var payload = new { address, plaque, fare, lat, lng };
         var result = await PostWithAutoRefresh<IdResult>($"customers/{customerId}/addresses", payload);

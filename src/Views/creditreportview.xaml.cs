@@ -165,7 +165,7 @@ namespace CalnoLor.Native.Views
             CustomerCreditOrdersResult ordersResult;
             try
             {
-                ordersResult = await App.Api.GetCustomerCreditOrdersAsync(debtor.Id, withCompleteData: true, includeOrders: true);
+                ordersResult = await App.Api.GetCustomerCreditOrdersAsync(debtor.Id, full: true);
                 if (version != _invoicesVersion) return;
 
                 // اگر قیمت واحد آیتمی نیامده باشد، از جمع و تعداد محاسبه می‌شود.
