@@ -464,12 +464,11 @@ namespace CalnoLor.Native.Views
             // now shown in the pickers if Apply was not pressed.
             if (_reportCards.Count == 0) { System.Windows.MessageBox.Show("سفارشی برای چاپ در این بازه وجود نداره.", "توجه", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information); return; }
             var courierName = (ReportCourierPicker.SelectedItem as Courier)?.Name ?? "همه پیک‌ها";
-            try
-            {
-                var printer = App.PrintSettings.Load().ReportPrinter;
-                CourierOrdersPrinter.Print(courierName, ReportRangeLabel(), _reportCards.Select(c => c.Order).ToList(), printer);
-            }
-            catch (Exception ex) { System.Windows.MessageBox.Show("خطای چاپ: " + ex.Message + "\nپرینترِ گزارش رو توی تنظیمات انتخاب کن.", "خطا", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning); }
+            new CourierOrdersWindow(courierName, ReportRangeLabel(), _reportCards.Select(c => c.Order).ToList()) { Owner = System.Windows.Window.GetWindow(this) }.ShowDialog();
+            // The window can remove courier assignments, so the lists are reloaded as after a row's courier change.
+            LoadUnassigned();
+            LoadAssignedTabs();
+            LoadReportForRange(_reportFrom, _reportTo);
         }
 
         private void RowCourierCombo_Loaded(object sender, System.Windows.RoutedEventArgs e)
