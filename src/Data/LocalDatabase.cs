@@ -222,7 +222,7 @@ namespace CalnoLor.Native.Data
 
             var tables = new[] {
                 "order_items", "orders", "pending_product_ops", "products", "categories",
-                "customers", "couriers", "settings", "sync_state"
+                "customers", "couriers", "settings", "sync_state", "supplier_invoices_cache"
             };
 
             foreach (var table in tables)
@@ -500,7 +500,7 @@ namespace CalnoLor.Native.Data
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = @"REPLACE INTO couriers
                 (id, name, mobile, is_active, is_available, updated_at)
-                VALUES (@id,@name,@mobile,@active,@avail,@upd)";
+                VALUES (@id,@name,@mobile,@active,COALESCE((SELECT is_available FROM couriers WHERE id=@id),@avail),@upd)";
                 cmd.Parameters.AddWithValue("@id", c.Id);
                 cmd.Parameters.AddWithValue("@name", c.Name ?? "");
                 cmd.Parameters.AddWithValue("@mobile", (object)c.Mobile ?? DBNull.Value);

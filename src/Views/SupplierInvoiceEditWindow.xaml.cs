@@ -75,16 +75,16 @@ public partial class SupplierInvoiceEditWindow : Window
         }
 
         // The date goes out as yyyy-MM-dd, for example 2024-03-05, and each item keeps the six
-        // fields shown.
+        // fields shown, under the snake_case names InvoiceRegistrationView sends.
         var body = new
         {
-            SupplierId = supplier.Id,
-            InvoiceDate = InvoiceDate.SelectedDate.Value.ToString("yyyy-MM-dd"),
-            Items = items.Select(i => new
+            supplier_id = supplier.Id,
+            invoice_date = InvoiceDate.SelectedDate.Value.ToString("yyyy-MM-dd"),
+            items = items.Select(i => new
             {
-                i.ItemName, i.Quantity, i.Weight, i.Volume, i.UnitPrice, i.TotalPrice
+                item_name = i.ItemName, quantity = i.Quantity, weight = i.Weight, volume = i.Volume, unit_price = i.UnitPrice, total_price = i.TotalPrice
             }).ToArray(),
-            Notes = NotesBox.Text.Trim()
+            notes = NotesBox.Text.Trim()
         };
 
         // Both buttons stay off until the update finishes so a delete cannot overlap a save.
