@@ -91,9 +91,6 @@ namespace CalnoLor.Native.Views
             }
             if (!_views.TryGetValue(key, out var view))
                 _views[key] = view = CreateView(key);
-            // Shown again: the product cards follow any change to the appearance settings made meanwhile.
-            else if (view is PosView pos)
-                pos.RefreshAppearance();
             tab.Content = view;
             return true;
         }

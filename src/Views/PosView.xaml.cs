@@ -44,12 +44,19 @@ namespace CalnoLor.Native.Views
             InitializeComponent();
             _cart.CollectionChanged += Cart_CollectionChanged;
             CartList.ItemsSource = _cart;
-            LoadProducts();
 
             CallerIdChipsList.ItemsSource = CallerIdStore.Unseen;
-            CallerIdStore.Unseen.CollectionChanged += CallerIdRecent_Changed;
-            // The shared caller-ID collection lives longer than this view, so the handler is
-            // removed on Unload to avoid keeping the view alive.
+            // The view is kept and shown again, so each showing re-reads the products (a change in the
+            // products tab or from a sync) and re-attaches the caller-ID handler. The shared caller-ID
+            // collection lives longer than this view, so the handler is removed on Unload to avoid
+            // keeping the view alive; removing it first on Loaded keeps it from being attached twice.
+            Loaded += (_, _) =>
+            {
+                LoadProducts();
+                CallerIdStore.Unseen.CollectionChanged -= CallerIdRecent_Changed;
+                CallerIdStore.Unseen.CollectionChanged += CallerIdRecent_Changed;
+                UpdateCallerIdBarVisibility();
+            };
             Unloaded += (_, _) => CallerIdStore.Unseen.CollectionChanged -= CallerIdRecent_Changed;
 
             // A new order starts with the configured default type. An edited order gets its type
