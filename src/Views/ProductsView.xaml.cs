@@ -13,7 +13,8 @@ namespace CalnoLor.Native.Views
 
         private void Tabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (Tabs.SelectedItem is not TabItem tab) return;
+            // Selectors inside the tabs (grids, lists) bubble their SelectionChanged up to here.
+            if (e.OriginalSource != Tabs || Tabs.SelectedItem is not TabItem tab) return;
             // The discount tabs reload each time they are selected, so edits made in another tab
             // show up.
             if (tab.Content == DiscountedTab) DiscountedTab.Reload();
