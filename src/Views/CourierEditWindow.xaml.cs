@@ -21,6 +21,7 @@ namespace CalnoLor.Native.Views
                 TitleText.Text="ویرایش پیک";
                 NameBox.Text=existing.Name;
                 MobileBox.Text=existing.Mobile??"";
+                ActiveCheck.IsChecked=existing.IsActive;
                 DeleteButton.Visibility=Visibility.Visible;
             }
         }
@@ -52,7 +53,7 @@ namespace CalnoLor.Native.Views
                 if(_existingId==null)
                     await App.Api.CreateCourierAsync(name,mobile);
                 else
-                    await App.Api.UpdateCourierAsync(_existingId.Value,name,mobile);
+                    await App.Api.UpdateCourierAsync(_existingId.Value,name,mobile,ActiveCheck.IsChecked==true);
                 // A full sync runs after the server call so local courier data reflects the
                 // change. If the sync throws, the server change has already been made, but the
                 // dialog reports an error and stays open, so pressing save again repeats the
