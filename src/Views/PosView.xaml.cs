@@ -268,11 +268,6 @@ namespace CalnoLor.Native.Views
 
         // --- Products ---------------------------------------------------------
 
-        public void RefreshAppearance()
-        {
-            if (_allProducts != null) ApplyProductFilter();
-        }
-
         private void LoadProducts()
         {
             _allProducts = App.Db.GetProducts(activeOnly: true);
