@@ -126,6 +126,7 @@ namespace CalnoLor.Native.Services
 
             var script =
                 $"@echo off\r\n" +
+                $"chcp 65001 > NUL\r\n" +
                 $"set /a tries=0\r\n" +
                 $"timeout /t 2 /nobreak > NUL\r\n" +
                 $":retry\r\n" +
@@ -140,7 +141,9 @@ namespace CalnoLor.Native.Services
                 $"start \"\" \"{currentExePath}\"\r\n" +
                 $"del \"{tempExePath}\"\r\n" +
                 $"del \"%~f0\"\r\n";
-            File.WriteAllText(batPath, script, Encoding.ASCII);
+            // The script is UTF-8 (chcp 65001 above) so a non-ASCII install or temp path, such as a
+            // Persian user name, reaches copy, start and del unchanged.
+            File.WriteAllText(batPath, script, new UTF8Encoding(false));
 
             var psi = new ProcessStartInfo
             {
