@@ -41,8 +41,8 @@ public static class CourierOrdersPrinter
         var bounds = e.MarginBounds;
         float top = bounds.Top;
         const float rowH = 20f;
-        // Cells are 34 high but rows advance by 20, so a wrapped second line of text may overlap
-        // the next row.
+        // Order rows advance by the full 34-unit cell height, so a wrapped second line of text
+        // stays inside its own row.
         const float cellH = 34f;
         const float footerHeight = 110f;
 
@@ -92,11 +92,11 @@ public static class CourierOrdersPrinter
         {
             // Rows stop 110 units above the bottom margin so the totals block fits if this turns
             // out to be the last page.
-            if (top + rowH > bounds.Bottom - footerHeight) break; // leave room for footer
+            if (top + cellH > bounds.Bottom - footerHeight) break; // leave room for footer
             var o = orders[i];
             DrawRow(top, o.InvoiceNumber ?? "", o.CustomerName ?? "", o.CustomerAddress ?? "",
                 PersianDate.Format(o.CreatedAt, true), rowFont);
-            top += rowH;
+            top += cellH;
         }
 
         // Totals are drawn only on the page where the last order fits, so every order is counted
