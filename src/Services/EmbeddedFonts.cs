@@ -152,10 +152,12 @@ public static class EmbeddedFonts
                 Marshal.Copy(bytes, 0, ptr, bytes.Length);
                 collection.AddMemoryFont(ptr, bytes.Length);
             }
-            finally
+            catch
             {
-                // The buffer is freed right after AddMemoryFont here, unlike in LoadFromFile.
+                // As in LoadFromFile, the buffer is freed only on failure: the collection reads it
+                // for as long as the family is in use.
                 Marshal.FreeCoTaskMem(ptr);
+                throw;
             }
         }
         catch
