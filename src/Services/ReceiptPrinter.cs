@@ -77,8 +77,8 @@ namespace CalnoLor.Native.Services
                     {
                         var bounds = ComputeContentBounds(e, layout, widthHundredthsInch);
                         currentIndex = RenderPage(e, bounds, lines, currentIndex, layout, logoImage);
-                        // If RenderPage cannot fit even one line on a fresh page, the index never
-                        // advances and this stays true on every page.
+                        // RenderPage draws at least one line per page, so the index always
+                        // advances and the job ends.
                         e.HasMorePages = currentIndex < lines.Count;
                     };
                     printDocument.Print();
@@ -233,8 +233,9 @@ namespace CalnoLor.Native.Services
                     var line = lines[i];
                     float height = MeasureLineHeight(g, line, width, scale, layout);
                     // A line that does not fit ends the page, and the same line is retried at the
-                    // top of the next page.
-                    if (y + height > bounds.Bottom) break;
+                    // top of the next page. The first line of a page is always drawn, even if it is
+                    // taller than the page, so the job cannot repeat a blank page forever.
+                    if (y + height > bounds.Bottom && i > startIndex) break;
 
                     switch (line.Type)
                     {
@@ -465,8 +466,8 @@ namespace CalnoLor.Native.Services
                             g.DrawString(line.Key, totalFont, blackBrush, new RectangleF(bounds.Right - keySize.Width, y, keySize.Width, totalRowHeight), right);
                             g.DrawString(line.Value, totalFont, blackBrush, new RectangleF(bounds.Left, y, valueSize.Width, totalRowHeight), left);
                             totalFont.Dispose();
-                            // This row height is computed here, while the fit check used
-                            // EstimateHeight (26*scale). The two can differ.
+                            // MeasureLineHeight reserved this row at the starting font size,
+                            // which the loop above only ever shrinks.
                             y += totalRowHeight + leading;
                             break;
                     }
@@ -621,13 +622,17 @@ namespace CalnoLor.Native.Services
                         }
                     }
                     catch { return 0f; }
+                case ReceiptLineType.Total:
+                    // The rule's leading, the row at the starting font size and the leading after.
+                    using (var f = MakeFont(family, line.FontSize * scale, line.Bold ? FontStyle.Bold : bodyStyle))
+                        return f.GetHeight(g) + 4f + 8f * scale;
                 case ReceiptLineType.KeyValue:
                 case ReceiptLineType.TableHeader:
                 case ReceiptLineType.TableRow:
                     using (var f = MakeFont(family, 9f * scale, bodyStyle))
                         return f.GetHeight(g) + 8f;
             }
-            // Header, SubHeader, Total, Separator and Space use fixed estimates, not measurements.
+            // Header, SubHeader, Separator and Space use fixed estimates, not measurements.
             return EstimateHeight(line, scale);
         }
 
