@@ -56,8 +56,10 @@ namespace CalnoLor.Native.Services
         /// <summary>
         /// In-memory mirror of the server's open orders, seeded by the
         /// full sync and refreshed per order by <see cref="FetchOpenOrderAsync"/>.
+        /// Writes take a lock on the dictionary, since the full sync fills it on a pool thread, and
+        /// readers get a copy taken under the same lock.
         /// </summary>
-        public IReadOnlyDictionary<int, Order> LatestOpenOrders => _latestOpenOrders;
+        public IReadOnlyDictionary<int, Order> LatestOpenOrders { get { lock (_latestOpenOrders) return new Dictionary<int, Order>(_latestOpenOrders); } }
         private readonly Dictionary<int, Order> _latestOpenOrders = new();
 
         public SyncService(ApiClient api, LocalDatabase db)
@@ -594,7 +596,7 @@ namespace CalnoLor.Native.Services
                 // order closed while the app was offline drops out.
                 // Per-row isolation here too: a failure on one order must not
                 // strand the rest (nor the event below).
-                _latestOpenOrders.Clear();
+                lock (_latestOpenOrders) _latestOpenOrders.Clear();
                 foreach (var order in result.OpenOrders)
                 {
                     try
@@ -604,7 +606,7 @@ namespace CalnoLor.Native.Services
                         order.InvoiceNumber ??= "";
                         foreach (var item in order.Items)
                             item.Name ??= "";
-                        _latestOpenOrders[order.Id] = order;
+                        lock (_latestOpenOrders) _latestOpenOrders[order.Id] = order;
                         _db.UpsertOrderFromServer(order);
                     }
                     catch { } // malformed row — skip it, keep the rest
@@ -635,9 +637,8 @@ namespace CalnoLor.Native.Services
                 var order = today.FirstOrDefault(o => o.Id == orderId);
                 IsOnline = true;
                 if (order == null) return null;
-                // This writes the dictionary without a lock, from whatever thread the caller runs
-                // on.
-                _latestOpenOrders[orderId] = order;
+                // Locked, since the caller's thread may differ from the full sync's pool thread.
+                lock (_latestOpenOrders) _latestOpenOrders[orderId] = order;
                 _db.UpsertOrderFromServer(order);
                 return order;
             }
