@@ -190,8 +190,8 @@ public class CallFileWatcher : IDisposable
             path = _path;
             gen = _generation;
             // The watcher is rebuilt on every pass while null, so a call folder created after
-            // Start is picked up without a restart.
-            if (_fsw == null) RebuildWatcher();   // notice the folder appearing
+            // Start is picked up without a restart; after Stop it stays null.
+            if (_fsw == null && _cts != null) RebuildWatcher();   // notice the folder appearing
         }
         // The flag is cleared before reading so that an event arriving during the read sets it
         // again and triggers another pass.
@@ -231,16 +231,15 @@ public class CallFileWatcher : IDisposable
         try { entries = Parse(text); }
         catch (JsonException) { _force = true; SetStatus(WsConnectionState.Connecting); return; }
 
-        _lastSignature = sig;
-        _lastText = text;
-        SetStatus(WsConnectionState.Connected);
-
         lock (_stateLock)
         {
-            // The read used a path captured before SetPath may have changed it; entries from the
-            // old file must not reach the store after its Reset.
+            // The read used a path captured before SetPath may have changed it; neither the state
+            // nor the entries from the old file may survive its Reset.
             if (gen != _generation) return;     // a different call.json was picked meanwhile
+            _lastSignature = sig;
+            _lastText = text;
         }
+        SetStatus(WsConnectionState.Connected);
 
         Dispatch(() => CallerIdStore.Apply(entries));
     }
