@@ -69,9 +69,9 @@ public static class CustomerExportService
         sb.AppendLine(string.Join("\t", Headers));
         foreach (var customer in customers)
         {
-            // Tabs and newlines inside values are replaced with spaces so one customer always
-            // stays on one tab-separated line.
-            sb.AppendLine(string.Join("\t", Row(customer).Select(v => v.Replace("\t", " ").Replace("\n", " "))));
+            // Tabs, carriage returns and newlines inside values are replaced with spaces so one
+            // customer always stays on one tab-separated line.
+            sb.AppendLine(string.Join("\t", Row(customer).Select(v => v.Replace("\t", " ").Replace("\r", " ").Replace("\n", " "))));
         }
         // UTF8Encoding(true) writes a BOM so Notepad and Excel detect UTF-8 and show the Persian
         // text correctly.
