@@ -26,6 +26,8 @@ public class WsChannel : IDisposable
     private readonly Func<string> _urlFactory;
 
     private ClientWebSocket? _socket;
+    /// <summary>ClientWebSocket allows one send at a time, so SendAsync and the pings take turns.</summary>
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
     private CancellationTokenSource? _cts;
     /// <summary>
     /// The retry delay starts at 2 s and doubles after each failed round, capped at 30 s: 2, 4, 8,
@@ -87,9 +89,9 @@ public class WsChannel : IDisposable
         try
         {
             byte[] bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(data));
-            // Sends are not serialised with the ping loop, and ClientWebSocket allows only one
-            // send at a time.
-            await sock.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+            await _sendLock.WaitAsync();
+            try { await sock.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None); }
+            finally { _sendLock.Release(); }
             return true;
         }
         catch
@@ -102,12 +104,15 @@ public class WsChannel : IDisposable
     {
         while (!token.IsCancellationRequested)
         {
+            // This loop's own socket: after Stop and a quick Start, _socket may already hold the
+            // next loop's socket, which this loop must not dispose.
+            ClientWebSocket? socket = null;
             try
             {
                 StatusChanged?.Invoke(WsConnectionState.Connecting);
 
-                _socket = new ClientWebSocket();
-                await _socket.ConnectAsync(new Uri(_urlFactory()), token);
+                _socket = socket = new ClientWebSocket();
+                await socket.ConnectAsync(new Uri(_urlFactory()), token);
 
                 // The backoff resets only after a successful connect.
                 _retryDelayMs = 2000;
@@ -119,8 +124,8 @@ public class WsChannel : IDisposable
                 // The ping token is linked so that Stop cancels pings too, while the end of
                 // receive cancels only this connection's pings.
                 using var pingCts = CancellationTokenSource.CreateLinkedTokenSource(token);
-                var pingTask = PingLoopAsync(_socket, pingCts.Token);
-                await ReceiveLoopAsync(_socket, token);
+                var pingTask = PingLoopAsync(socket, pingCts.Token);
+                await ReceiveLoopAsync(socket, token);
 
                 pingCts.Cancel();
                 try { await pingTask; } catch { }
@@ -136,8 +141,8 @@ public class WsChannel : IDisposable
             finally
             {
                 StatusChanged?.Invoke(WsConnectionState.Disconnected);
-                try { _socket?.Dispose(); } catch { }
-                _socket = null;
+                try { socket?.Dispose(); } catch { }
+                Interlocked.CompareExchange(ref _socket, null, socket);
             }
 
             if (token.IsCancellationRequested)
@@ -229,7 +234,9 @@ public class WsChannel : IDisposable
             try
             {
                 byte[] bytes = Encoding.UTF8.GetBytes("{\"type\":\"ping\"}");
-                await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, token);
+                await _sendLock.WaitAsync(token);
+                try { await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, token); }
+                finally { _sendLock.Release(); }
             }
             catch
             {
