@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.IO;
@@ -553,8 +554,8 @@ namespace CalnoLor.Native.Data
                              WHERE invoice_date >= @from AND invoice_date <= @to" +
                 (supplierId.HasValue ? " AND supplier_id = @sid" : "") +
                 " ORDER BY invoice_date DESC";
-            cmd.Parameters.AddWithValue("@from", from.ToString("yyyy-MM-dd"));
-            cmd.Parameters.AddWithValue("@to", to.ToString("yyyy-MM-dd HH:mm:ss"));
+            cmd.Parameters.AddWithValue("@from", from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+            cmd.Parameters.AddWithValue("@to", to.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             if (supplierId.HasValue) cmd.Parameters.AddWithValue("@sid", supplierId.Value);
             var list = new List<SupplierInvoice>();
             using var reader = cmd.ExecuteReader();
@@ -585,7 +586,7 @@ namespace CalnoLor.Native.Data
             cmd.CommandText = "DELETE FROM supplier_invoices_cache WHERE invoice_date < @cutoff";
             // The cutoff is a date only. For example, retentionDays 30 deletes invoices dated
             // before the day 30 days ago, and 0 deletes everything before today.
-            cmd.Parameters.AddWithValue("@cutoff", DateTime.Today.AddDays(-retentionDays).ToString("yyyy-MM-dd"));
+            cmd.Parameters.AddWithValue("@cutoff", DateTime.Today.AddDays(-retentionDays).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             cmd.ExecuteNonQuery();
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 
 namespace CalnoLor.Native.Views
@@ -44,7 +45,7 @@ namespace CalnoLor.Native.Views
             try
             {
                 await App.Api.CreateAdvanceAsync(_employeeId,_courierId,title,
-                    DatePicker.SelectedDate.Value.ToString("yyyy-MM-dd"),amount);
+                    DatePicker.SelectedDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),amount);
                 DialogResult=true;
             }
             catch(Exception ex)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using CalnoLor.Native.Models;
 using CalnoLor.Native.Services;
@@ -40,7 +41,7 @@ namespace CalnoLor.Native.Views
             try
             {
                 await App.Api.UpdateAdvanceAsync(_id,title,
-                    DatePicker.SelectedDate!.Value.ToString("yyyy-MM-dd"),amount,PasswordBox.Password);
+                    DatePicker.SelectedDate!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),amount,PasswordBox.Password);
                 DialogResult=true;
             }
             catch(Exception ex)

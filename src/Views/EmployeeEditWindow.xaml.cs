@@ -1,6 +1,7 @@
 using CalnoLor.Native.Models;
 using CalnoLor.Native.Services;
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 
@@ -82,7 +83,7 @@ namespace CalnoLor.Native.Views
             employee.BaseSalary = salary;
             // The hire date is stored as a "yyyy-MM-dd" string, for example 2023-03-21, no matter
             // how the picker displays it.
-            employee.HireDate = HireDatePicker.SelectedDate.Value.ToString("yyyy-MM-dd");
+            employee.HireDate = HireDatePicker.SelectedDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             return true;
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -79,7 +80,7 @@ public partial class SupplierInvoiceEditWindow : Window
         var body = new
         {
             supplier_id = supplier.Id,
-            invoice_date = InvoiceDate.SelectedDate.Value.ToString("yyyy-MM-dd"),
+            invoice_date = InvoiceDate.SelectedDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             items = items.Select(i => new
             {
                 item_name = i.ItemName, quantity = i.Quantity, weight = i.Weight, volume = i.Volume, unit_price = i.UnitPrice, total_price = i.TotalPrice

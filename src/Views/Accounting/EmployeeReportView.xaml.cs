@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -83,8 +84,8 @@ namespace CalnoLor.Native.Views.Accounting
                 // Dates go to the server as yyyy-MM-dd with the time of day dropped, so the server
                 // decides whether the end day is included.
                 var report = await App.Api.GetPersonnelReportAsync(empId, courId,
-                    FromDate.SelectedDate.Value.ToString("yyyy-MM-dd"),
-                    ToDate.SelectedDate.Value.ToString("yyyy-MM-dd"));
+                    FromDate.SelectedDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                    ToDate.SelectedDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
 
                 PersonNameText.Text = $"{report.Employee.Name} ({report.Employee.Post})";
                 // Couriers have no salary in this report, so salary and balance show a dash and

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -48,7 +49,7 @@ namespace CalnoLor.Native.Views.Accounting
 
                 // The advances summary takes only dates, so the time parts of from and to are
                 // dropped here.
-                var advSummary = await App.Api.GetAdvancesSummaryAsync(from.ToString("yyyy-MM-dd"), to.ToString("yyyy-MM-dd"));
+                var advSummary = await App.Api.GetAdvancesSummaryAsync(from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
                 decimal advanceExpense = advSummary.Total;
 
                 decimal expense = supplierExpense + advanceExpense;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using CalnoLor.Native.Models;
@@ -51,8 +52,8 @@ public partial class SupplierReportsView : UserControl
             var result = await App.Api.GetSupplierReportsAsync(
                 supplierId,
                 paymentType,
-                FromDate.SelectedDate!.Value.ToString("yyyy-MM-dd"),
-                ToDate.SelectedDate!.Value.ToString("yyyy-MM-dd"));
+                FromDate.SelectedDate!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                ToDate.SelectedDate!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
                 
             Grid.ItemsSource = result.Data;
             
