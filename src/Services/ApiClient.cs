@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -550,10 +551,13 @@ public class ApiClient
         return r!.Id;
     }
 
-    public async Task UpdateAccessGrantAsync(int id, string name, string mobile, string post, string? newPassword)
+    public async Task UpdateAccessGrantAsync(int id, string name, string mobile, string post, string? newPassword, int? sourceId = null, string? sourceType = null)
     {
-        // A null new password is sent as an empty string, never as null.
-        await PatchWithAutoRefresh($"access-grants/{id}", new { name, mobile, post, new_password = newPassword ?? "" });
+        // A null new password is sent as an empty string, never as null. The person's id and
+        // source type go out, under create's names, only when a person was picked.
+        await PatchWithAutoRefresh($"access-grants/{id}", sourceId == null
+            ? new { name, mobile, post, new_password = newPassword ?? "" }
+            : (object)new { name, mobile, post, new_password = newPassword ?? "", source_id = sourceId, source_type = sourceType });
     }
 
     public async Task DeleteAccessGrantAsync(int id)
@@ -610,7 +614,7 @@ public class ApiClient
         // The lower bound is sent as a date only and the upper bound with its time. For example,
         // from 2024-03-01 09:30 sends "2024-03-01", while to 2024-03-31 23:59:59 sends "2024-03-31
         // 23:59:59". Neither value is converted to UTC.
-        var url = $"supplier-invoices?from={Uri.EscapeDataString(from.ToString("yyyy-MM-dd"))}&to={Uri.EscapeDataString(to.ToString("yyyy-MM-dd HH:mm:ss"))}";
+        var url = $"supplier-invoices?from={Uri.EscapeDataString(from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))}&to={Uri.EscapeDataString(to.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture))}";
         if (supplierId != null) url += $"&supplier_id={supplierId}";
         var res = await GetWithAutoRefresh<SupplierInvoicesResult>(url);
         return res!.Data;

@@ -181,13 +181,12 @@ namespace CalnoLor.Native.Views
             {
                 case Employee emp: sourceId = emp.Id; break;
                 case Courier courier: sourceId = courier.Id; break;
-                // On edit sourceId and apiSourceType are never sent, so the 0 fallback only
-                // matters for create.
+                // On edit sourceId and apiSourceType are sent only when a person is picked, so the
+                // 0 fallback only matters for create.
                 default: sourceId = 0; break;
             }
-            // The source type follows the post text rather than the picked object, so editing the
-            // post box to "پیک" changes it.
-            apiSourceType = post == "پیک" ? "delivery_person" : "employee";
+            // The source type follows the picked person, whatever the post box says.
+            apiSourceType = SourcePersonCombo.SelectedItem is Courier ? "delivery_person" : "employee";
 
             // Disabled while the request runs so a second click can't send a duplicate create.
             SaveButton.IsEnabled = false;
@@ -199,7 +198,8 @@ namespace CalnoLor.Native.Views
                     await App.Api.CreateAccessGrantAsync(name, mobile, post, PasswordBox.Password, sourceId, apiSourceType);
                 else
                     await App.Api.UpdateAccessGrantAsync(_existingId.Value, name, mobile, post,
-                        string.IsNullOrEmpty(PasswordBox.Password) ? null : PasswordBox.Password);
+                        string.IsNullOrEmpty(PasswordBox.Password) ? null : PasswordBox.Password,
+                        SourcePersonCombo.SelectedItem != null ? sourceId : (int?)null, apiSourceType);
                 // Setting DialogResult closes the window and tells the caller that something
                 // changed.
                 DialogResult = true;
