@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -88,14 +89,19 @@ public partial class InvoiceRegistrationView : UserControl
         }
 
         var paymentType = (PaymentTypeCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
-        // A failed parse leaves the amount at 0; commas are removed first, so "1,250,000" reads as
-        // 1250000.
-        decimal.TryParse(PaymentAmountBox.Text.Trim().Replace(",", ""), out var paymentAmount);
+        // Commas are removed first, so "1,250,000" reads as 1250000. With a payment type chosen,
+        // an amount that does not parse stops the registration.
+        if (!decimal.TryParse(PaymentAmountBox.Text.Trim().Replace(",", ""), out var paymentAmount) && paymentType != "")
+        {
+            StatusText.Foreground = System.Windows.Media.Brushes.OrangeRed;
+            StatusText.Text = "مبلغ پرداخت را درست وارد کنید.";
+            return;
+        }
 
         var payload = new
         {
             supplier_id = supplier.Id,
-            invoice_date = InvoiceDate.SelectedDate!.Value.ToString("yyyy-MM-dd"),
+            invoice_date = InvoiceDate.SelectedDate!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             items = items.Select(i => new
             {
                 item_name = i.ItemName,
@@ -106,10 +112,10 @@ public partial class InvoiceRegistrationView : UserControl
                 total_price = i.TotalPrice
             }).ToArray(),
             payment_type = paymentType,
-            payment_date = paymentType == "" ? "" : PaymentDate.SelectedDate?.ToString("yyyy-MM-dd") ?? "",
+            payment_date = paymentType == "" ? "" : PaymentDate.SelectedDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "",
             payment_amount = paymentType == "" ? 0 : paymentAmount,
             check_number = CheckNumberBox.Text.Trim(),
-            check_due_date = paymentType == "check" ? CheckDueDate.SelectedDate?.ToString("yyyy-MM-dd") ?? "" : "",
+            check_due_date = paymentType == "check" ? CheckDueDate.SelectedDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "" : "",
             card_number = CardNumberBox.Text.Trim(),
             notes = NotesBox.Text.Trim()
         };
