@@ -14,11 +14,12 @@ namespace CalnoLor.Native.Views
 
         private static void ApplyRole(string? roleFromServer)
         {
+            // A missing or unknown role gets the cashier's tabs, never the manager's full access.
             RoleAccess.CurrentRole = roleFromServer switch
             {
-                "cashier" => UserRole.Cashier,
+                "manager" => UserRole.Manager,
                 "head_courier" => UserRole.HeadCourier,
-                _ => UserRole.Manager
+                _ => UserRole.Cashier
             };
         }
 
