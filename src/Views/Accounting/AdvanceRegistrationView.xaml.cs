@@ -90,12 +90,16 @@ namespace CalnoLor.Native.Views.Accounting
 
         private async System.Threading.Tasks.Task LoadAdvancesAsync(bool replace)
         {
-            if (SelectedEmployeeId == null && SelectedCourierId == null) return;
+            int? empId = SelectedEmployeeId, courId = SelectedCourierId;
+            if (empId == null && courId == null) return;
             StatusText.Visibility = Visibility.Visible;
             StatusText.Text = "در حال دریافت...";
             try
             {
-                var page = await App.Api.GetAdvancesAsync(SelectedEmployeeId, SelectedCourierId, _offset);
+                var page = await App.Api.GetAdvancesAsync(empId, courId, _offset);
+                // A late page for a person no longer selected is dropped; the new selection has
+                // started its own load.
+                if (empId != SelectedEmployeeId || courId != SelectedCourierId) return;
                 if (replace)
                     Grid.ItemsSource = page.Data;
                 else
