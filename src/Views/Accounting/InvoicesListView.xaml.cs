@@ -42,8 +42,8 @@ public partial class InvoicesListView : UserControl
         }
         catch { }
 
-        // Always show cached data first (instant, offline support)
-        LoadFromLocalCache();
+        // Show cached data first (instant, offline support), unless a custom range is on screen
+        if (!_customRange) LoadFromLocalCache();
 
         // Silently sync the last 30 days from the API in the background.
         _ = App.Sync.EnsureRecentSupplierInvoicesCachedAsync(30);
