@@ -21,6 +21,8 @@ namespace CalnoLor.Native.Views
             Interval = TimeSpan.FromMilliseconds(300)
         };
 
+        private int _loadNumber;
+
         public CustomersView()
         {
             InitializeComponent();
@@ -42,9 +44,18 @@ namespace CalnoLor.Native.Views
         /// </summary>
         private async Task LoadAsync(string search)
         {
+            // Each load takes a number; one overtaken by a later load leaves the grid to it.
+            int load = ++_loadNumber;
             // The database query runs off the UI thread; everything after the await touches
-            // controls and so stays on the dispatcher.
-            List<Customer> customers = await Task.Run(() => App.Db.GetCustomers(search));
+            // controls and so stays on the dispatcher. A failed query is shown, not thrown into
+            // the async void handlers that call this.
+            List<Customer> customers;
+            try { customers = await Task.Run(() => App.Db.GetCustomers(search)); }
+            catch (Exception ex)
+            {
+                MessageBox.Show("خواندن مشتری‌ها ناموفق بود: " + ex.Message, "خطا", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             if (BalanceFilterCombo.SelectedIndex == 1)
             {
@@ -73,7 +84,7 @@ namespace CalnoLor.Native.Views
 
             // The grid gets a fresh list each time, so exports read back exactly what is shown
             // after filtering.
-            Grid.ItemsSource = customers;
+            if (load == _loadNumber) Grid.ItemsSource = customers;
         }
 
         private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
