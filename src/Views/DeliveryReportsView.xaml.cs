@@ -48,6 +48,11 @@ namespace CalnoLor.Native.Views
 
             Loaded += async (_, _) =>
             {
+                // Handlers are attached on every Loaded, before any await, and detached on every
+                // Unloaded, so each pair stays balanced even when the view is unloaded mid-refresh
+                // and a reloaded view does not receive events twice.
+                App.Sync.OrdersUpdated += Sync_OrdersUpdated;
+                App.Realtime.OrderStatusChanged += Realtime_OrderStatusChanged;
                 // The first load builds everything synchronously. Later loads, such as returning
                 // to this screen, reuse the built lists and only refresh them.
                 if (_firstLoad)
@@ -62,10 +67,6 @@ namespace CalnoLor.Native.Views
                 {
                     await RefreshFromDbAsync();
                 }
-                // Handlers are attached on every Loaded and detached on every Unloaded, so each
-                // pair stays balanced and a reloaded view does not receive events twice.
-                App.Sync.OrdersUpdated += Sync_OrdersUpdated;
-                App.Realtime.OrderStatusChanged += Realtime_OrderStatusChanged;
                 // فقط سفارشات امروز سبک‌سنگین می‌شن - گزارش‌های قدیمی با دکمه «اعمال» بازسازی می‌شن
                 await App.Sync.SyncTodayOrdersAsync();
                 // A second refresh after the sync picks up what the sync wrote. Any OrdersUpdated
@@ -476,6 +477,10 @@ namespace CalnoLor.Native.Views
             if (sender is not ComboBox combo || combo.DataContext is not DeliveryOrderCard card) return;
             var couriersWithNone = new List<Courier> { new Courier { Id = 0, Name = "بدون پیک" } };
             couriersWithNone.AddRange(_couriers);
+            // A courier missing from the cached list (inactive, or added since) is listed under the
+            // order's own courier name, so the combo shows it instead of falling back to none.
+            if (card.Order.CourierId is int courierId && couriersWithNone.All(c => c.Id != courierId))
+                couriersWithNone.Add(new Courier { Id = courierId, Name = card.Order.CourierName ?? "" });
             combo.ItemTemplate = (System.Windows.DataTemplate)FindResource("NameDisplayTemplate");
             combo.ItemsSource = couriersWithNone;
             // Id 0 represents no courier, matching a null CourierId; it maps back to null in
