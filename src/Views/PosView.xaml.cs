@@ -1293,8 +1293,9 @@ namespace CalnoLor.Native.Views
                 return;
             }
 
-            // A credit ("نسیه") order needs a known customer to charge.
-            if (paymentMethod == "credit" && !_selectedCustomerId.HasValue)
+            // A credit ("نسیه") order needs a known customer to charge, and a dine-in order keeps
+            // no customer.
+            if (paymentMethod == "credit" && (isDineIn || !_selectedCustomerId.HasValue))
             {
                 MessageBox.Show("برای ثبت سفارش نسیه، مشتری باید یک مشتریِ شناخته‌شده باشه - موبایلش رو وارد کن تا پیدا/تأیید بشه.");
                 return;
