@@ -30,11 +30,12 @@ namespace CalnoLor.Native.Views
             TableZoomBar.Target = Grid;
             // Bursts of OrdersUpdated events collapse into one reload 500 ms after the last event.
             // Stopping and restarting the timer restarts the wait. The IsLoaded check skips a tick
-            // that lands after the view has left the screen.
+            // that lands after the view has left the screen. A preset range ends at the current
+            // moment, so its end moves up to now and takes in orders placed since the last load.
             _reloadDebounce.Tick += (_, _) =>
             {
                 _reloadDebounce.Stop();
-                if (IsLoaded) LoadReportForRange(_rangeFrom, _rangeTo);
+                if (IsLoaded) LoadReportForRange(_rangeFrom, RangeCombo.SelectedIndex == CustomRangeIndex ? _rangeTo : DateTime.Now);
             };
             Loaded += (_, _) =>
             {
@@ -81,11 +82,13 @@ namespace CalnoLor.Native.Views
         {
             // SelectionChanged fires during XAML initialisation, before Loaded has filled the
             // courier list, so changes before load are ignored. Choosing the custom range only
-            // shows its panel; loading waits for Apply.
+            // shows its panel; loading waits for Apply. A filter changed under the custom range
+            // reloads the range already shown.
             if (!IsLoaded) return;
             var isCustom = RangeCombo.SelectedIndex == CustomRangeIndex;
             CustomRangePanel.Visibility = isCustom ? Visibility.Visible : Visibility.Collapsed;
             if (!isCustom) LoadReport();
+            else if (sender != RangeCombo) LoadReportForRange(_rangeFrom, _rangeTo);
         }
         private bool _summaryRevealed;
 
