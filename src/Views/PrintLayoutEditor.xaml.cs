@@ -46,8 +46,9 @@ public partial class PrintLayoutEditor : UserControl
         // The default label always sits at index 0, and the installed families follow in
         // current-culture order. SetPrinter falls back to this label when a saved family name is
         // no longer installed.
+        using var installed = new InstalledFontCollection();
         var items = new[] { DefaultFontLabel }
-            .Concat(new InstalledFontCollection().Families.Select(f => f.Name).OrderBy(n => n, StringComparer.CurrentCulture))
+            .Concat(installed.Families.Select(f => f.Name).OrderBy(n => n, StringComparer.CurrentCulture))
             .ToList();
         FontFamilyCombo.ItemsSource = items;
     }

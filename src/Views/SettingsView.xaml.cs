@@ -90,7 +90,14 @@ namespace CalnoLor.Native.Views
         {
             // ListPrinters runs on a worker thread. The code after the await runs back on the UI
             // thread, which is required before touching the combos.
-            var printers = await Task.Run(ReceiptPrinter.ListPrinters);
+            System.Collections.Generic.List<string> printers;
+            try { printers = await Task.Run(ReceiptPrinter.ListPrinters); }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show("خواندن فهرست پرینترها ناموفق بود: " + ex.Message, "خطا",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             // Settings are read again here so the selection matches the stored values after
             // ItemsSource has been replaced.
             var settings = App.PrintSettings.Load();
@@ -332,6 +339,8 @@ namespace CalnoLor.Native.Views
                 // OnLoad reads the whole file during EndInit, so the file is not held open. This
                 // lets BrowseFooterImage_Click overwrite footer.png later.
                 bmp.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                // footer.png keeps its name when overwritten, so the image cache is bypassed.
+                bmp.CreateOptions = System.Windows.Media.Imaging.BitmapCreateOptions.IgnoreImageCache;
                 bmp.UriSource = new Uri(path, UriKind.Absolute);
                 bmp.EndInit();
                 FooterImagePreview.Source = bmp;
