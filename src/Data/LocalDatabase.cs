@@ -716,15 +716,15 @@ namespace CalnoLor.Native.Data
 
             using (var cmd = conn.CreateCommand())
             {
-                // status, courier, tax_amount, tax_rate, debt_paid, invoice_number, server_id and
-                // created_at are not in this SET list and keep their stored values. is_edited is
-                // always set to 1.
+                // status, courier, tax_rate, debt_paid, invoice_number, server_id and created_at are
+                // not in this SET list and keep their stored values. tax_amount is written, since the
+                // order screen works it out again from the edited items. is_edited is always set to 1.
                 cmd.CommandText = @"UPDATE orders SET
                 order_type=@otype, payment_method=@pmethod, payment_status=@pstatus,
                 customer_id=@cid, customer_name=@cname, customer_address=@caddr, customer_mobile=@cmobile,
                 table_number=@table, waiter_name=@waiter, notes=@notes,
                 discount_amount=@disc, discount_type=@disctype, discount_value=@discval, delivery_fare=@fare,
-                credit_used=@creditused, total_amount=@total,
+                credit_used=@creditused, total_amount=@total, tax_amount=@tax,
                 is_edited=1, edited_at=@editedat, synced_to_server=@synced,
                 user_lat=@ulat, user_lng=@ulng
                 WHERE id=@id";
@@ -744,6 +744,7 @@ namespace CalnoLor.Native.Data
                 cmd.Parameters.AddWithValue("@fare", order.DeliveryFare);
                 cmd.Parameters.AddWithValue("@creditused", order.CreditUsed);
                 cmd.Parameters.AddWithValue("@total", order.TotalAmount);
+                cmd.Parameters.AddWithValue("@tax", order.TaxAmount);
                 // When the caller gives no edit time, the local current time is written.
                 cmd.Parameters.AddWithValue("@editedat", (order.EditedAt ?? DateTime.Now).ToString("o"));
                 cmd.Parameters.AddWithValue("@synced", order.SyncedToServer ? 1 : 0);
