@@ -80,6 +80,50 @@ public class SyncTests
             Assert.Contains(server.Requests, r => r.Method == "POST" && r.PathAndQuery == "/orders" && r.Body.Contains(order.LocalGuid));
     }
 
+    // The delivery report fetches a past day by hours; another span of the same day is asked for whole.
+    [Fact]
+    public async Task OrderRangeFetchesAnotherSpanOfTheSameDayWhole()
+    {
+        using var temp = new TempFolder();
+        using var server = new LoopbackServer(Answer);
+        var sync = new SyncService(new ApiClient(server.BaseUrl), new LocalDatabase(temp.File("cache.db")));
+        var day = DateTime.Today.AddDays(-400);
+
+        Assert.True(await sync.SyncOrderRangeAsync(day.AddHours(8), day.AddHours(12)));
+        Assert.True(await sync.SyncOrderRangeAsync(day.AddHours(13), day.AddHours(23)));
+        Assert.True(await sync.SyncOrderRangeAsync(day.AddHours(13), day.AddHours(23)));
+
+        lock (server.Requests)
+            Assert.Equal(new[] { false, false, true }, server.Requests.Select(r => r.PathAndQuery.Contains("updated_since")));
+    }
+
+    // The long-term backfill takes over where the 30-day window (today and the 29 days before) begins.
+    [Fact]
+    public async Task LongTermBackfillStartsWhereTheRecentWindowBegins()
+    {
+        using var temp = new TempFolder();
+        using var server = new LoopbackServer(_ => (500, "{}"));
+        await new SyncService(new ApiClient(server.BaseUrl), new LocalDatabase(temp.File("cache.db"))).EnsureLongTermOrdersCachedAsync();
+
+        var to = DateTime.Today.AddDays(-(SyncService.RecentOrdersRetentionDays - 1)).ToUniversalTime().ToString("o");
+        lock (server.Requests)
+            Assert.Contains("&to=" + Uri.EscapeDataString(to), server.Requests.Single().PathAndQuery);
+    }
+
+    // Refilling the supplier invoice window drops what the server no longer has, such as a deleted invoice.
+    [Fact]
+    public async Task SupplierInvoiceRefillDropsAnInvoiceDeletedOnTheServer()
+    {
+        using var temp = new TempFolder();
+        using var server = new LoopbackServer(Answer);
+        var db = new LocalDatabase(temp.File("cache.db"));
+        db.UpsertSupplierInvoices(new[] { new SupplierInvoice { Id = 1, SupplierId = 2, InvoiceDate = DateTime.Today.ToString("yyyy-MM-dd"), PaymentStatus = "unpaid" } });
+
+        Assert.True(await new SyncService(new ApiClient(server.BaseUrl), db).EnsureRecentSupplierInvoicesCachedAsync(30));
+
+        Assert.Empty(db.GetSupplierInvoicesInRange(DateTime.Today.AddDays(-29), DateTime.Now));
+    }
+
     [Fact]
     public async Task FailingServerLeavesFullSyncFalseWithLastError()
     {

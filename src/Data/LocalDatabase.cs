@@ -577,6 +577,20 @@ namespace CalnoLor.Native.Data
         }
 
         /// <summary>
+        /// Drops the cached invoices dated within the range, so refilling it from the server also
+        /// drops the invoices deleted there. The bounds compare as in GetSupplierInvoicesInRange.
+        /// </summary>
+        public void DeleteSupplierInvoicesInRange(DateTime from, DateTime to)
+        {
+            using var conn = Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "DELETE FROM supplier_invoices_cache WHERE invoice_date >= @from AND invoice_date <= @to";
+            cmd.Parameters.AddWithValue("@from", from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+            cmd.Parameters.AddWithValue("@to", to.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+            cmd.ExecuteNonQuery();
+        }
+
+        /// <summary>
         /// فاکتورهای قدیمی‌تر از retentionDays روز رو پاک می‌کنه.
         /// </summary>
         public void PurgeOldSupplierInvoices(int retentionDays)

@@ -241,9 +241,9 @@ namespace CalnoLor.Native.Services
             try
             {
                 var target = DateTime.Today.AddDays(-(LongTermOrdersRetentionDays - 1));
-                // With no saved cursor, the backfill starts where the 30-day recent window ends,
-                // so the two ranges meet without overlap.
-                var cursor = _db.GetLongTermBackfillUntil() ?? DateTime.Today.AddDays(-RecentOrdersRetentionDays);
+                // With no saved cursor, the backfill starts where the 30-day recent window begins
+                // (today and the 29 days before it), so the two ranges meet without a gap.
+                var cursor = _db.GetLongTermBackfillUntil() ?? DateTime.Today.AddDays(-(RecentOrdersRetentionDays - 1));
                 // Once the cursor reaches the 180-day target every later call returns here without
                 // network work.
                 if (cursor <= target) return;
@@ -281,9 +281,13 @@ namespace CalnoLor.Native.Services
             try
             {
                 var from = DateTime.Today.AddDays(-(days - 1));
-                var invoices = await _api.GetSupplierInvoicesByDateRangeAsync(from, DateTime.Now);
+                var to = DateTime.Now;
+                var invoices = await _api.GetSupplierInvoicesByDateRangeAsync(from, to);
                 await Task.Run(() =>
                 {
+                    // The window is replaced, not merged, so an invoice deleted on the server
+                    // leaves the list.
+                    _db.DeleteSupplierInvoicesInRange(from, to);
                     _db.UpsertSupplierInvoices(invoices);
                     // The purge runs after the upsert, so invoices older than the window are
                     // dropped even if the server still returned them.
@@ -302,8 +306,9 @@ namespace CalnoLor.Native.Services
         public async Task<bool> SyncOrderRangeAsync(DateTime from, DateTime to)
         {
             // If this range was fetched before, ask the server only for
-            // orders changed since that fetch.
-            var rangeKey = (from.Date, to.Date);
+            // orders changed since that fetch. The key holds the exact bounds, so another span of
+            // hours on the same day is fetched whole; a range that runs up to now is keyed as open.
+            var rangeKey = (from, to >= DateTime.Now.AddMinutes(-1) ? DateTime.MaxValue : to);
             DateTime? since;
             lock (_rangeFetchGate)
                 since = _lastRangeFetchAt.TryGetValue(rangeKey, out var t) ? t : null;
