@@ -18,7 +18,8 @@ public static class DiscountBulkService
         {
             discount_type = discountType,
             discount_value = discountValue,
-            is_active = true,
+            // The product's own active flag goes out, so a discount never reactivates it.
+            is_active = p.IsActive,
             updated_at = p.UpdatedAt.ToString("o")
         });
 
