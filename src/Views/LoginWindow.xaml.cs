@@ -84,7 +84,9 @@ namespace CalnoLor.Native.Views
                     OpenMainWindow();
                     return;
                 }
-                App.Tokens.Clear(); // refresh token expired or revoked - force a fresh login
+                // The saved session is dropped only when the server answers, so the refresh token
+                // was expired or revoked; with no connection it stays for the offline sign-in.
+                if (await App.Api.PingAsync()) App.Tokens.Clear(); // force a fresh login
                 SetBusy(false);
             }
 
