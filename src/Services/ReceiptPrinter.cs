@@ -223,7 +223,7 @@ namespace CalnoLor.Native.Services
                         highlightHeight += leading * 2f;
                         // The band is filled before the text is drawn so the header text appears
                         // on top of it.
-                        g.FillRectangle(lightGrayBrush, (float)bounds.Left, y, width, highlightHeight);
+                        g.FillRectangle(lightGrayBrush, bounds.Left, y, width, highlightHeight);
                         y += leading;
                     }
                 }
