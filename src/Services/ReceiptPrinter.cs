@@ -164,7 +164,7 @@ namespace CalnoLor.Native.Services
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
 
             // Reference content width at which scale is 1.
-            const float baselineWidthHundredthsInch = 303f + 2f;
+            const float baselineWidthHundredthsInch = 305f;
             const float MinScale = 0.74f;
 
             float y = bounds.Top;
