@@ -352,14 +352,14 @@ namespace CalnoLor.Native.Services
                                 // Computes a whole number of device dots per module, leaving 20
                                 // spare modules for quiet zones. Dots are converted back to
                                 // hundredths of an inch so each bar lands on whole printer dots.
-                                int minUnits = Math.Max(1, (int)Math.Floor(maxDotsInWidth / (totalUnits + 20)));
-                                float actualDotWidth = (minUnits * 100f) / dpiX;
+                                int dotsPerModule = Math.Max(1, (int)Math.Floor(maxDotsInWidth / (totalUnits + 20)));
+                                float moduleWidth = (dotsPerModule * 100f) / dpiX;
                                 // If one dot per module is still too wide, the modules are scaled
                                 // down to fit. Bars may then fall on fractional dots.
-                                if (actualDotWidth * totalUnits > (width - 2f)) actualDotWidth = (width - 2f) / totalUnits;
+                                if (moduleWidth * totalUnits > (width - 2f)) moduleWidth = (width - 2f) / totalUnits;
 
                                 float barcodeHeight = 34f * scale;
-                                float barcodeX = bounds.Left + (width - (actualDotWidth * totalUnits)) / 2f;
+                                float barcodeX = bounds.Left + (width - (moduleWidth * totalUnits)) / 2f;
                                 float barcodeY = y + 4f * scale;
 
                                 var originalMode = g.SmoothingMode;
@@ -371,7 +371,7 @@ namespace CalnoLor.Native.Services
                                 bool drawBar = true;
                                 foreach (int w in widths)
                                 {
-                                    float barWidth = w * actualDotWidth;
+                                    float barWidth = w * moduleWidth;
                                     if (drawBar)
                                     {
                                         g.FillRectangle(blackBrush, currentX, barcodeY, barWidth, barcodeHeight);
@@ -497,39 +497,39 @@ namespace CalnoLor.Native.Services
         {
             // Column shares are 40 + 12 + 24 + 24 = 100% of the width, laid out from the right
             // edge toward the left.
-            float qtyW = width * 0.40f;
-            float priceW = width * 0.12f;
-            float beforeW = width * 0.24f;
-            float afterW = width * 0.24f;
+            float nameW = width * 0.40f;
+            float qtyW = width * 0.12f;
+            float unitPriceW = width * 0.24f;
+            float totalW = width * 0.24f;
             float padding = 3f;
 
             // NoWrap keeps the numeric columns on a single line. Only Col1 wraps, and only Col1 is
             // used for measuring row height.
-            var restoreRtl = new StringFormat(center) { FormatFlags = center.FormatFlags | StringFormatFlags.NoWrap };
+            var centerNoWrap = new StringFormat(center) { FormatFlags = center.FormatFlags | StringFormatFlags.NoWrap };
 
             float currentX = bounds.Right;
             
+            DrawRect(g, border, currentX - nameW, y, nameW, rowHeight);
+            g.DrawString(line.Col1, font, Brushes.Black, new RectangleF(currentX - nameW + padding, y, nameW - padding * 2f, rowHeight), right);
+            currentX -= nameW;
+
             DrawRect(g, border, currentX - qtyW, y, qtyW, rowHeight);
-            g.DrawString(line.Col1, font, Brushes.Black, new RectangleF(currentX - qtyW + padding, y, qtyW - padding * 2f, rowHeight), right);
+            g.DrawString(line.Col2, font, Brushes.Black, new RectangleF(currentX - qtyW, y, qtyW, rowHeight), centerNoWrap);
             currentX -= qtyW;
 
-            DrawRect(g, border, currentX - priceW, y, priceW, rowHeight);
-            g.DrawString(line.Col2, font, Brushes.Black, new RectangleF(currentX - priceW, y, priceW, rowHeight), restoreRtl);
-            currentX -= priceW;
+            DrawRect(g, border, currentX - unitPriceW, y, unitPriceW, rowHeight);
+            g.DrawString(line.Col3, font, Brushes.Black, new RectangleF(currentX - unitPriceW, y, unitPriceW, rowHeight), centerNoWrap);
+            currentX -= unitPriceW;
 
-            DrawRect(g, border, currentX - beforeW, y, beforeW, rowHeight);
-            g.DrawString(line.Col3, font, Brushes.Black, new RectangleF(currentX - beforeW, y, beforeW, rowHeight), restoreRtl);
-            currentX -= beforeW;
-
-            DrawRect(g, border, currentX - afterW, y, afterW, rowHeight);
-            g.DrawString(line.Col4, font, Brushes.Black, new RectangleF(currentX - afterW, y, afterW, rowHeight), restoreRtl);
+            DrawRect(g, border, currentX - totalW, y, totalW, rowHeight);
+            g.DrawString(line.Col4, font, Brushes.Black, new RectangleF(currentX - totalW, y, totalW, rowHeight), centerNoWrap);
         }
 
         private static void DrawTableCells(Graphics g, Rectangle bounds, float y, float rowHeight, float width, ReceiptLine line, FontFamily family, float baseSize, FontStyle style, Pen border, StringFormat center)
         {
             var cells = line.Cells ?? Array.Empty<string>();
             var weights = line.Weights ?? Array.Empty<float>();
-            var restoreRtl = new StringFormat(center) { FormatFlags = center.FormatFlags | StringFormatFlags.NoWrap };
+            var centerNoWrap = new StringFormat(center) { FormatFlags = center.FormatFlags | StringFormatFlags.NoWrap };
             float currentX = bounds.Right;
             // Extra cells or extra weights are ignored; the count used is the shorter of the two.
             // Weights are not normalised, so weights summing above 1 run past the left edge.
@@ -550,7 +550,7 @@ namespace CalnoLor.Native.Services
                         f.Dispose();
                         f = MakeFont(family, fitted, style);
                     }
-                    g.DrawString(text, f, Brushes.Black, new RectangleF(currentX - cellWidth, y + 3f, cellWidth, rowHeight - 3f), restoreRtl);
+                    g.DrawString(text, f, Brushes.Black, new RectangleF(currentX - cellWidth, y + 3f, cellWidth, rowHeight - 3f), centerNoWrap);
                 }
                 finally { f.Dispose(); }
                 currentX -= cellWidth;
