@@ -638,8 +638,8 @@ namespace CalnoLor.Native.Services
             {
                 // Only orders from the last 6 hours are fetched, so an older order is reported as
                 // not found (null).
-                var today = await _api.GetOrdersByDateRangeAsync(DateTime.Now.AddHours(-6), DateTime.Now);
-                var order = today.FirstOrDefault(o => o.Id == orderId);
+                var recentOrders = await _api.GetOrdersByDateRangeAsync(DateTime.Now.AddHours(-6), DateTime.Now);
+                var order = recentOrders.FirstOrDefault(o => o.Id == orderId);
                 IsOnline = true;
                 if (order == null) return null;
                 // Locked, since the caller's thread may differ from the full sync's pool thread.
