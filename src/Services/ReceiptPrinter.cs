@@ -271,8 +271,7 @@ namespace CalnoLor.Native.Services
                                 {
                                     // A SubHeader that follows an item further down the receipt
                                     // does not get the thick rule.
-                                    bool isCluster = IsInsideInitialHeaderCluster(lines, i);
-                                    if (isCluster)
+                                    if (IsInsideInitialHeaderCluster(lines, i))
                                     {
                                         y += leading * 0.5f;
                                         g.DrawLine(thickPen, bounds.Left, y, bounds.Right, y);
