@@ -44,8 +44,7 @@ public partial class AccessGrantsListView : UserControl
 
     private async void NewGrant_Click(object sender, RoutedEventArgs e)
     {
-        var owner = Window.GetWindow(this);
-        var win = new AccessGrantEditWindow(null) { Owner = owner };
+        var win = new AccessGrantEditWindow(null) { Owner = Window.GetWindow(this) };
         // The list reloads only when the dialog reports a save or delete, not after cancel.
         if (win.ShowDialog() == true)
             await LoadAsync();
@@ -55,8 +54,7 @@ public partial class AccessGrantsListView : UserControl
     {
         // A double click on an empty area or header with no selected grant does nothing.
         if (Grid.SelectedItem is not AccessGrant a) return;
-        var owner = Window.GetWindow(this);
-        var win = new AccessGrantEditWindow(a) { Owner = owner };
+        var win = new AccessGrantEditWindow(a) { Owner = Window.GetWindow(this) };
         if (win.ShowDialog() == true)
             await LoadAsync();
     }

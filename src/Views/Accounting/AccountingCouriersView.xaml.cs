@@ -40,8 +40,7 @@ public partial class AccountingCouriersView : UserControl
 
     private async void NewCourier_Click(object sender, RoutedEventArgs e)
     {
-        var owner = Window.GetWindow(this);
-        var win = new CourierEditWindow(null) { Owner = owner };
+        var win = new CourierEditWindow(null) { Owner = Window.GetWindow(this) };
         // Only a dialog that returns true triggers a reload from the server.
         if (win.ShowDialog() == true)
             await LoadAsync();
@@ -51,8 +50,7 @@ public partial class AccountingCouriersView : UserControl
     {
         // Double clicks with no selected courier are ignored.
         if (Grid.SelectedItem is not Courier c) return;
-        var owner = Window.GetWindow(this);
-        var win = new CourierEditWindow(c) { Owner = owner };
+        var win = new CourierEditWindow(c) { Owner = Window.GetWindow(this) };
         if (win.ShowDialog() == true)
             await LoadAsync();
     }
