@@ -46,7 +46,7 @@ public partial class InvoicesListView : UserControl
         if (!_customRange) LoadFromLocalCache();
 
         // Silently sync the last 30 days from the API in the background.
-        _ = App.Sync.EnsureRecentSupplierInvoicesCachedAsync(30);
+        _ = App.Sync.EnsureRecentSupplierInvoicesCachedAsync(SyncService.RecentOrdersRetentionDays);
     }
 
     private void Sync_SupplierInvoicesUpdated(object? sender, EventArgs e)
@@ -122,7 +122,7 @@ public partial class InvoicesListView : UserControl
     {
         _customRange = false;
         // Waits for the sync here, unlike InitAsync, so the cache read below sees the fresh data.
-        await App.Sync.EnsureRecentSupplierInvoicesCachedAsync(30);
+        await App.Sync.EnsureRecentSupplierInvoicesCachedAsync(SyncService.RecentOrdersRetentionDays);
         LoadFromLocalCache();
     }
 
@@ -139,7 +139,7 @@ public partial class InvoicesListView : UserControl
             {
                 // Re-pull the 30-day cached window, then re-show it —
                 // the same path the Refresh button uses.
-                await App.Sync.EnsureRecentSupplierInvoicesCachedAsync(30);
+                await App.Sync.EnsureRecentSupplierInvoicesCachedAsync(SyncService.RecentOrdersRetentionDays);
                 LoadFromLocalCache();
             }
         }
