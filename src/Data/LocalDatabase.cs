@@ -711,7 +711,7 @@ namespace CalnoLor.Native.Data
                 cmd.CommandText = @"INSERT INTO order_items (order_id, product_id, name, quantity, unit_price, total)
                 VALUES (@oid,@pid,@name,@qty,@price,@total)";
                 cmd.Parameters.AddWithValue("@oid", order.Id);
-                cmd.Parameters.AddWithValue("@pid", (object)item.ProductId ?? DBNull.Value);
+                cmd.Parameters.AddWithValue("@pid", item.ProductId);
                 cmd.Parameters.AddWithValue("@name", item.Name ?? "");
                 cmd.Parameters.AddWithValue("@qty", item.Quantity);
                 cmd.Parameters.AddWithValue("@price", item.UnitPrice);
@@ -783,7 +783,7 @@ namespace CalnoLor.Native.Data
                 cmd.CommandText = @"INSERT INTO order_items (order_id, product_id, name, quantity, unit_price, total)
                 VALUES (@oid,@pid,@name,@qty,@price,@total)";
                 cmd.Parameters.AddWithValue("@oid", order.Id);
-                cmd.Parameters.AddWithValue("@pid", (object)item.ProductId ?? DBNull.Value);
+                cmd.Parameters.AddWithValue("@pid", item.ProductId);
                 cmd.Parameters.AddWithValue("@name", item.Name ?? "");
                 cmd.Parameters.AddWithValue("@qty", item.Quantity);
                 cmd.Parameters.AddWithValue("@price", item.UnitPrice);
