@@ -1065,8 +1065,7 @@ namespace CalnoLor.Native.Data
         public Order GetOrderById(int id)
         {
             // Returns null when no row has this id, and the items are loaded as well.
-            var list = QueryOrders("WHERE id = @id", ("@id", id));
-            return list.FirstOrDefault();
+            return QueryOrders("WHERE id = @id", ("@id", id)).FirstOrDefault();
         }
 
         public List<Order> GetOpenOrders()
