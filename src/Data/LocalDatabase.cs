@@ -348,7 +348,7 @@ namespace CalnoLor.Native.Data
             cmd.ExecuteNonQuery();
         }
 
-        public List<(int Id, string Kind, int? ProductId, string CachePayloadJson)> GetPendingProductOps()
+        public List<(int Id, string Kind, int? ProductId, string PayloadJson)> GetPendingProductOps()
         {
             using var conn = Open();
             using var cmd = conn.CreateCommand();

@@ -566,9 +566,9 @@ namespace CalnoLor.Native.Services
                 {
                     // Any Kind other than "create" is treated as an update and needs a ProductId.
                     if (op.Kind == "create")
-                        await _api.CreateProductAsync(op.CachePayloadJson);
+                        await _api.CreateProductAsync(op.PayloadJson);
                     else
-                        await _api.UpdateProductAsync(op.ProductId!.Value, op.CachePayloadJson);
+                        await _api.UpdateProductAsync(op.ProductId!.Value, op.PayloadJson);
                     _db.RemovePendingProductOp(op.Id);
                 }
                 catch (ProductConflictException)
