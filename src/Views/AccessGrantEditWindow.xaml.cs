@@ -199,7 +199,7 @@ namespace CalnoLor.Native.Views
                 else
                     await App.Api.UpdateAccessGrantAsync(_existingId.Value, name, mobile, post,
                         string.IsNullOrEmpty(PasswordBox.Password) ? null : PasswordBox.Password,
-                        SourcePersonCombo.SelectedItem != null ? sourceId : (int?)null, apiSourceType);
+                        SourcePersonCombo.SelectedItem != null ? sourceId : null, apiSourceType);
                 // Setting DialogResult closes the window and tells the caller that something
                 // changed.
                 DialogResult = true;

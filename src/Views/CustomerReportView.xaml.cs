@@ -214,7 +214,7 @@ namespace CalnoLor.Native.Views
 
             // اول سرور: اپِ نصب‌شده روی کامپیوتر دیگه شاید سفارش‌های نسخه وب (وب بدون اپ) رو نداشته باشه —
             // دریافت جدید قبل از خواندن لوکال همون فاصله (و سفارش‌های «گمشده») رو می‌بنده.
-            var offlineNote = (string?)null;
+            string? offlineNote = null;
             // A server failure is not fatal. The report is still built from local data and the
             // failure is shown as an orange note. Upserting before the local read lets orders
             // created elsewhere reach this report.

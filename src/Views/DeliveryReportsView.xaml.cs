@@ -492,7 +492,7 @@ namespace CalnoLor.Native.Views
         {
             if (sender is not ComboBox combo || combo.DataContext is not DeliveryOrderCard card) return;
             if (combo.SelectedItem is not Courier selected) return;
-            int? newCourierId = selected.Id == 0 ? (int?)null : selected.Id;
+            int? newCourierId = selected.Id == 0 ? null : selected.Id;
             // Setting SelectedItem in the Loaded handler raises this event too. This check stops
             // that initial selection from being treated as a change.
             if (newCourierId == card.Order.CourierId) return;
