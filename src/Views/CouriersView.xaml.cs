@@ -20,8 +20,7 @@ namespace CalnoLor.Native.Views
         /// </summary>
         private void Grid_CellEditEnding(object sender, System.Windows.Controls.DataGridCellEditEndingEventArgs e)
         {
-            var item = e.Row.Item;
-            if (item is Courier courier)
+            if (e.Row.Item is Courier courier)
             {
                 Dispatcher.BeginInvoke(new System.Action(() =>
                     App.Db.SetCourierAvailability(courier.Id, courier.IsAvailable)));

@@ -251,8 +251,7 @@ namespace CalnoLor.Native.Views
         private void ShowDetails_Click(object sender, RoutedEventArgs e)
         {
             if ((sender as FrameworkElement)?.DataContext is not CreditInvoiceRow row || row.Order == null) return;
-            var win = new OrderDetailsWindow(row.Order) { Owner = Window.GetWindow(this) };
-            win.ShowDialog();
+            new OrderDetailsWindow(row.Order) { Owner = Window.GetWindow(this) }.ShowDialog();
         }
 
         private async void PrintInvoice_Click(object sender, RoutedEventArgs e)
@@ -281,8 +280,7 @@ namespace CalnoLor.Native.Views
 
         private async void SettleSelected_Click(object sender, RoutedEventArgs e)
         {
-            var rows = _invoices.Where(r => r.IsSelected).ToList();
-            await SettleAsync(rows);
+            await SettleAsync(_invoices.Where(r => r.IsSelected).ToList());
         }
 
         private async void SettleAll_Click(object sender, RoutedEventArgs e) => await SettleAsync(_invoices.ToList());

@@ -32,10 +32,9 @@ namespace CalnoLor.Native.Views
         private void ApplyFilter()
         {
             var q = SearchBox.Text?.Trim() ?? "";
-            var filtered = string.IsNullOrEmpty(q)
+            Grid.ItemsSource = string.IsNullOrEmpty(q)
                 ? _discounted
                 : _discounted.Where(p => p.Name.Contains(q)).ToList();
-            Grid.ItemsSource = filtered;
             // The count shows every discounted product, not just the ones matching the search, so
             // it stays the same while filtering.
             CountText.Text = $"{_discounted.Count} محصول دارای تخفیف";
