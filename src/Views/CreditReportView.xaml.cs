@@ -184,7 +184,7 @@ namespace CalnoLor.Native.Views
                         CreatedAt = d.CreatedAt,
                         OrderTypeLabel = OrderTypeLabelOf(d.OrderType),
                         TotalAmount = d.TotalAmount,
-                        Order = ordersById.TryGetValue(d.Id, out var eo) ? eo : null,
+                        Order = ordersById.TryGetValue(d.Id, out var order) ? order : null,
                     })
                     .ToList();
                 // Every checkbox toggle, including those made by select-all, refreshes the count,
