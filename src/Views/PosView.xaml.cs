@@ -1310,7 +1310,7 @@ namespace CalnoLor.Native.Views
             // The raw discount input is reparsed here without clamping. DiscountValue may
             // therefore hold, say, 150 for a percent discount, while DiscountAmount holds the
             // clamped result.
-            decimal.TryParse(DiscountValueBox.Text, out var taxDiscountValue);
+            decimal.TryParse(DiscountValueBox.Text, out var discountValue);
 
             Order order;
             if (isEditing)
@@ -1354,7 +1354,7 @@ namespace CalnoLor.Native.Views
             order.TaxAmount = taxAmount;
             // The raw discount input is stored too; it is zeroed when the type is 'none'.
             order.DiscountType = discountType;
-            order.DiscountValue = discountType == "none" ? 0 : taxDiscountValue;
+            order.DiscountValue = discountType == "none" ? 0 : discountValue;
             order.DiscountAmount = discountAmount;
             order.CreditUsed = creditApplied;
             order.DebtPaid = debtPaid;
@@ -1362,7 +1362,7 @@ namespace CalnoLor.Native.Views
             order.Items = _cart.ToList();
             order.Notes = string.IsNullOrWhiteSpace(OrderNotesBox.Text) ? null : OrderNotesBox.Text.Trim();
 
-            var miscAddressChanged = false;
+            var sendLocation = false;
             // Coordinates come only from a saved address whose text matches after whitespace
             // normalization. Typed addresses get no location.
             if (isDelivery)
@@ -1377,13 +1377,13 @@ namespace CalnoLor.Native.Views
                 {
                     order.UserLat = savedAddress?.HasLocation == true ? savedAddress.Lat : null;
                     order.UserLng = savedAddress?.HasLocation == true ? savedAddress.Lng : null;
-                    miscAddressChanged = true;
+                    sendLocation = true;
                 }
                 else if (!order.HasLocation && savedAddress?.HasLocation == true)
                 {
                     order.UserLat = savedAddress.Lat;
                     order.UserLng = savedAddress.Lng;
-                    miscAddressChanged = true;
+                    sendLocation = true;
                 }
             }
 
@@ -1400,7 +1400,7 @@ namespace CalnoLor.Native.Views
                 {
                     // Only orders already on the server are edited there; the local row is always updated.
                     if (order.ServerId.HasValue)
-                        await App.Api.EditOrderAsync(order.ServerId.Value, order, miscAddressChanged);
+                        await App.Api.EditOrderAsync(order.ServerId.Value, order, sendLocation);
                     App.Db.UpdateOrderFull(order);
                 }
                 else
