@@ -72,10 +72,10 @@ public partial class ZoomBar : UserControl
     }
 
     private void Smaller_Click(object sender, RoutedEventArgs e)
-        => TableZoom.Set(ZoomKey, TableZoom.Get(ZoomKey) - 0.05);
+        => TableZoom.Set(ZoomKey, TableZoom.Get(ZoomKey) - TableZoom.Step);
 
     private void Larger_Click(object sender, RoutedEventArgs e)
-        => TableZoom.Set(ZoomKey, TableZoom.Get(ZoomKey) + 0.05);
+        => TableZoom.Set(ZoomKey, TableZoom.Get(ZoomKey) + TableZoom.Step);
 
     private void Reset_Click(object sender, RoutedEventArgs e)
         => TableZoom.Set(ZoomKey, 1.0);
@@ -86,7 +86,7 @@ public partial class ZoomBar : UserControl
         // marked handled so the table does not also scroll.
         if ((System.Windows.Input.Keyboard.Modifiers & ModifierKeys.Control) == 0) return;
         e.Handled = true;
-        double delta = e.Delta > 0 ? 0.05 : -0.05;
+        double delta = e.Delta > 0 ? TableZoom.Step : -TableZoom.Step;
         TableZoom.Set(ZoomKey, TableZoom.Get(ZoomKey) + delta);
     }
 }
