@@ -40,7 +40,7 @@ namespace CalnoLor.Native.Views
             // A blank stored path shows the default call file. The default is only saved when the
             // user presses Save or the default-path button.
             CallsFilePathBox.Text = string.IsNullOrWhiteSpace(settings.CallsFilePath)
-                ? @"C:\msc\call.json"
+                ? CallFileWatcher.DefaultPath
                 : settings.CallsFilePath!;
 
             // پیامِ انتهای فاکتور.
@@ -615,7 +615,7 @@ namespace CalnoLor.Native.Views
 
         private void ResetCallsFile_Click(object sender, RoutedEventArgs e)
         {
-            CallsFilePathBox.Text = @"C:\msc\call.json";
+            CallsFilePathBox.Text = CallFileWatcher.DefaultPath;
             // This reuses the save handler, so the default path gets the same normalisation and
             // watcher update.
             SaveCallsFile_Click(sender, e);
