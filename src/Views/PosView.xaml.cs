@@ -1408,8 +1408,7 @@ namespace CalnoLor.Native.Views
                     // The order is inserted locally first, so its Id exists before the push. If
                     // the push throws, the local row remains and the error is reported as a save
                     // failure.
-                    var newId = App.Db.InsertOrder(order);
-                    order.Id = newId;
+                    order.Id = App.Db.InsertOrder(order);
                     await App.Sync.PushSingleOrderAsync(order);
                 }
             }
